@@ -1,0 +1,13 @@
+using ReactiveUI;
+
+namespace LanriNor.Launcher.ViewModels;
+
+/// <summary>
+/// Empty base class deriving from ReactiveObject.
+/// </summary>
+public class ViewModelBase : ReactiveObject
+{
+    public ViewModelBase()
+    {
+    }
+}
