@@ -244,7 +244,7 @@ namespace CompiledAvaloniaXaml
             Avalonia.StyledElement styledElement;
             // A name scope is attached only when the root is a styled element. A plain resource
             // dictionary is skipped, and the scope is still completed below.
-            if ((((styledElement = (root as Avalonia.StyledElement))) != null))
+            if ((((styledElement = ((object)root as Avalonia.StyledElement))) != null))
             {
                 Avalonia.Controls.NameScope.SetNameScope(styledElement, contextInc.AvaloniaNameScope);
             }

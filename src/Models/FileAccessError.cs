@@ -3,28 +3,12 @@ using System;
 namespace LanriNor.Launcher.Models
 {
     /// <summary>
-    /// Тип ошибки файлового ресурса.
-    /// </summary>
-    public enum FileAccessErrorType
-    {
-        /// <summary>
-        /// Файл удерживается другим процессом.
-        /// </summary>
-        FileLocked,
-
-        /// <summary>
-        /// Недостаточно прав — требуются повышенные привилегии.
-        /// </summary>
-        AccessDenied
-    }
-
-    /// <summary>
     /// Аргументы события ошибки доступа к файлу.
     /// </summary>
     public class FileAccessErrorEventArgs : EventArgs
     {
         /// <summary>
-        /// Тип перехваченной ошибки (блокировка файла или отказ в доступе).
+        /// Тип перехваченной ошибки (восстановление, удаление, запись файла или изменение модов).
         /// </summary>
         public FileAccessErrorType ErrorType { get; }
 

@@ -3,7 +3,7 @@ namespace LanriNor.Launcher.Models
     /// <summary>
     /// Результат проверки целостности файлов игры.
     /// </summary>
-    public class GameFilesIntegrityResult
+    public partial class GameFilesIntegrityResult
     {
         public bool VerificationSucceeded { get; set; }
 

@@ -447,7 +447,7 @@ public class UpdateEngine : IUpdateEngine, IDisposable
                 _logger.LogError("Update completed with errors");
                 // A connection outcome is reported only when no local changes were made, as
                 // decided in ApplyUpdatePlanCoreAsync.
-                return applyResult.ConnectionFailure ? UpdateOutcome.ConnectionFailure : UpdateOutcome.Failure;
+                return applyResult.ConnectionFailure ? UpdateOutcome.ConnectionError : UpdateOutcome.Failure;
             }
         }
         catch (Exception ex)
@@ -455,7 +455,7 @@ public class UpdateEngine : IUpdateEngine, IDisposable
             _logger.LogError(ex, "Critical error during update");
             // A failure to load the manifest lands here and is sorted into connection failure or
             // plain failure.
-            return IsConnectionFailure(ex) ? UpdateOutcome.ConnectionFailure : UpdateOutcome.Failure;
+            return IsConnectionFailure(ex) ? UpdateOutcome.ConnectionError : UpdateOutcome.Failure;
         }
     }
 
