@@ -5,6 +5,7 @@ using Avalonia.Controls.Primitives;
 using Avalonia.Controls.Shapes;
 using Avalonia.Controls.Templates;
 using Avalonia.Data;
+using Avalonia.Layout;
 using Avalonia.Markup.Xaml.MarkupExtensions;
 using Avalonia.Media;
 
@@ -25,20 +26,30 @@ namespace CompiledAvaloniaXaml
                 return control;
             }
 
+            /// <summary>
+            /// A track part takes presses over the whole height and draws a thin bar in its brush.
+            /// </summary>
             private static RepeatButton TrackPart(IServiceProvider provider, string name, string brushKey)
             {
                 var button = Named(provider, name, new RepeatButton
                 {
-                    Height = 4,
-                    Padding = new Thickness(0),
-                    BorderThickness = new Thickness(0),
-                    CornerRadius = new CornerRadius(2),
-                    Focusable = false
-                });
-                button.Template = new FuncControlTemplate<RepeatButton>((b, _) => new Border
-                {
-                    [!Border.BackgroundProperty] = b[!TemplatedControl.BackgroundProperty],
-                    CornerRadius = new CornerRadius(2)
+                    HorizontalAlignment = HorizontalAlignment.Stretch,
+                    VerticalAlignment = VerticalAlignment.Stretch,
+                    Focusable = false,
+                    Template = new FuncControlTemplate<RepeatButton>((b, _) => new Grid
+                    {
+                        Background = Brushes.Transparent,
+                        Children =
+                        {
+                            new Border
+                            {
+                                Height = 4,
+                                CornerRadius = new CornerRadius(2),
+                                VerticalAlignment = VerticalAlignment.Center,
+                                [!Border.BackgroundProperty] = b[!TemplatedControl.BackgroundProperty]
+                            }
+                        }
+                    })
                 });
                 button[!TemplatedControl.BackgroundProperty] = new DynamicResourceExtension(brushKey);
                 return button;
@@ -57,14 +68,14 @@ namespace CompiledAvaloniaXaml
                 };
                 var track = Named(provider, "PART_Track", new Track
                 {
-                    Orientation = Avalonia.Layout.Orientation.Horizontal,
+                    [!Track.MinimumProperty] = new TemplateBinding(RangeBase.MinimumProperty),
+                    [!Track.MaximumProperty] = new TemplateBinding(RangeBase.MaximumProperty),
+                    [!Track.ValueProperty] = new TemplateBinding(RangeBase.ValueProperty) { Mode = BindingMode.TwoWay },
+                    Orientation = Orientation.Horizontal,
                     DecreaseButton = TrackPart(provider, "PART_DecreaseButton", "Brush.Slider.Fill"),
                     IncreaseButton = TrackPart(provider, "PART_IncreaseButton", "Brush.Slider.Track"),
                     Thumb = thumb
                 });
-                track.Bind(Track.MinimumProperty, new TemplateBinding(RangeBase.MinimumProperty));
-                track.Bind(Track.MaximumProperty, new TemplateBinding(RangeBase.MaximumProperty));
-                track.Bind(Track.ValueProperty, new TemplateBinding(RangeBase.ValueProperty) { Mode = BindingMode.TwoWay });
                 return new Grid { Background = Brushes.Transparent, Children = { track } };
             }
 
@@ -82,12 +93,14 @@ namespace CompiledAvaloniaXaml
                     Margin = new Thickness(5),
                     Opacity = 0
                 });
-                var root = Named(provider, "PART_Root", new Border { Child = check });
-                root.Bind(Border.BackgroundProperty, new TemplateBinding(TemplatedControl.BackgroundProperty));
-                root.Bind(Border.BorderBrushProperty, new TemplateBinding(TemplatedControl.BorderBrushProperty));
-                root.Bind(Border.BorderThicknessProperty, new TemplateBinding(TemplatedControl.BorderThicknessProperty));
-                root.Bind(Border.CornerRadiusProperty, new TemplateBinding(TemplatedControl.CornerRadiusProperty));
-                return root;
+                return Named(provider, "PART_Root", new Border
+                {
+                    [!Border.BackgroundProperty] = new TemplateBinding(TemplatedControl.BackgroundProperty),
+                    [!Border.BorderBrushProperty] = new TemplateBinding(TemplatedControl.BorderBrushProperty),
+                    [!Border.BorderThicknessProperty] = new TemplateBinding(TemplatedControl.BorderThicknessProperty),
+                    [!Border.CornerRadiusProperty] = new TemplateBinding(TemplatedControl.CornerRadiusProperty),
+                    Child = check
+                });
             }
         }
     }

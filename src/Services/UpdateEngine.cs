@@ -1691,7 +1691,9 @@ public class UpdateEngine : IUpdateEngine, IDisposable
                             continue;
                         }
 
-                        if (IsProtectedSiblingPath(relativeDirectory, protectedPaths))
+                        // A parent of a sibling component's folder, such as Mods above Mods/Maps,
+                        // is not extra either; reconcile spares it the same way.
+                        if (IsProtectedSiblingDirectoryOrAncestor(relativeDirectory, protectedPaths))
                         {
                             continue;
                         }

@@ -99,3 +99,15 @@ public class ConfigTests
         Assert.Contains("Configuration file not found, creating defaults", File.ReadAllText(log));
     }
 }
+
+public class SelfUpdateTests
+{
+    [Fact]
+    public async Task Outside_a_Velopack_install_the_launcher_update_check_is_skipped()
+    {
+        Velopack.VelopackApp.Build().Run();
+        using var harness = new Harness();
+
+        Assert.Null(await harness.Engine.CheckLauncherUpdateAsync());
+    }
+}
