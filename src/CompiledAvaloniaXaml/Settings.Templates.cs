@@ -90,9 +90,10 @@ namespace CompiledAvaloniaXaml
                     Stroke = Brushes.White,
                     StrokeThickness = 2,
                     Stretch = Stretch.Uniform,
-                    Margin = new Thickness(5),
-                    Opacity = 0
+                    Margin = new Thickness(5)
                 });
+                // At template priority, as XAML sets template values, so the :checked style can show it.
+                check.SetValue(Visual.OpacityProperty, 0d, BindingPriority.Template);
                 return Named(provider, "PART_Root", new Border
                 {
                     [!Border.BackgroundProperty] = new TemplateBinding(TemplatedControl.BackgroundProperty),

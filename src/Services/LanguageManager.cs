@@ -55,7 +55,7 @@ public class LanguageManager : ILanguageManager
         ["SettingsButton"] = "Настройки",
         ["SettingsTitle"] = "Настройки",
         ["GamePathLabel"] = "Папка игры",
-        ["DownloadLimitLabel"] = "Скорость загрузки",
+        ["DownloadLimitLabel"] = "Скорость",
         ["AutoUpdateLabel"] = "Автопроверка",
         ["BrowseButton"] = "Обзор",
         ["SaveButton"] = "Сохранить",
@@ -192,6 +192,11 @@ public class LanguageManager : ILanguageManager
     public void ChangeLanguage(string languageCode)
     {
         var english = string.Equals(languageCode, "en", StringComparison.OrdinalIgnoreCase);
+        // ConfigManager re-applies the saved language after every save, also from background
+        // threads; only a real change is announced, so bound views are not touched off the UI thread.
+        if (_texts == (english ? EnglishTexts : RussianTexts))
+            return;
+
         _texts = english ? EnglishTexts : RussianTexts;
         CurrentCulture = new CultureInfo(english ? "en" : "ru");
         PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(string.Empty));

@@ -47,10 +47,15 @@ var httpsPort = new Uri(app.Urls.First()).Port;
 var proxy = new TcpListener(IPAddress.Loopback, proxyPort);
 proxy.Start();
 Console.WriteLine($"Game services: proxy on 127.0.0.1:{proxyPort}, CA in {caPemPath}, data from {dataDir}");
-while (true)
+try
 {
-    var client = await proxy.AcceptTcpClientAsync();
-    _ = TunnelAsync(client);
+    // Runs until the host stops (SIGTERM or Ctrl+C).
+    while (true)
+        _ = TunnelAsync(await proxy.AcceptTcpClientAsync(app.Lifetime.ApplicationStopping));
+}
+catch (OperationCanceledException)
+{
+    await app.StopAsync();
 }
 
 // Answers CONNECT for the served hosts by tunnelling to the HTTPS endpoint; anything else is refused.
