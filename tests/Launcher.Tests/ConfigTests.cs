@@ -52,6 +52,22 @@ public class ConfigTests
     }
 
     [Fact]
+    public async Task Saving_with_the_same_language_announces_no_language_change()
+    {
+        using var harness = new Harness();
+        await harness.Config.LoadConfigAsync();
+        var changes = 0;
+        harness.Language.LanguageChanged += (_, _) => changes++;
+
+        await Task.Run(() => harness.Config.MutateAndSaveConfigAsync(c => c.UpdateSettings.AutoCheck = false));
+        Assert.Equal(0, changes);
+
+        await harness.Config.MutateAndSaveConfigAsync(c => c.Language = "en");
+        Assert.Equal(1, changes);
+        Assert.Equal("Settings", harness.Language.SettingsTitle);
+    }
+
+    [Fact]
     public void A_changed_install_path_clears_the_recorded_version_and_dates()
     {
         var config = new LauncherConfig();

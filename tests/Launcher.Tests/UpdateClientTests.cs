@@ -56,4 +56,21 @@ public class UpdateClientTests
         await Assert.ThrowsAsync<UpdateClientPermanentException>(
             () => client.DownloadFileAsync(server.Url + "/file", dir["file.bin"], null, Body.Length));
     }
+
+    [Fact]
+    public async Task The_download_limit_from_the_settings_holds()
+    {
+        await using var server = await TestServer.StartAsync(app => app.MapGet("/file", () => Results.Bytes(Body, "application/octet-stream")));
+        using var harness = new Harness();
+        await harness.Config.LoadConfigAsync();
+        await harness.Config.MutateAndSaveConfigAsync(c => c.UpdateSettings.MaxDownloadSpeedKbps = 32);
+        using var client = new UpdateClient(server.Url, NullLogger<UpdateClient>.Instance, harness.Config);
+
+        var watch = System.Diagnostics.Stopwatch.StartNew();
+        await client.DownloadFileAsync(server.Url + "/file", harness.Dir["file.bin"], null, Body.Length);
+
+        // 64 KiB at 32 KiB/s cannot arrive in much less than two seconds.
+        Assert.InRange(watch.Elapsed.TotalSeconds, 1.5, 30);
+        Assert.Equal(Body, File.ReadAllBytes(harness.Dir["file.bin"]));
+    }
 }
