@@ -255,6 +255,9 @@ public class MainWindowViewModel : ViewModelBase
         _ = RefreshGameStateAsync(profile);
     }
 
+    /// <summary>
+    /// Branding, accent and fonts of the profile, and its news and server status.
+    /// </summary>
     private void ApplyProfileLook(GameProfile profile)
     {
         var previous = BrandingImage;
