@@ -535,30 +535,28 @@ public class MainWindowViewModel : ViewModelBase
         SetIdle();
     }
 
-    private void SetIdle()
+    private void SetIdle() => ApplyBusy(busy: false, indeterminate: false);
+
+    private void SetBusy(bool indeterminate, Func<string> status)
     {
-        IsLaunchEnabled = true;
-        IsProgressIndeterminate = false;
-        ProgressOpacity = 0.35;
-        IsSettingsButtonVisible = true;
-        ActionButtonWidth = ActionButtonBesideSettingsWidth;
-        PlayButtonCornerRadius = ActionButtonBesideSettingsCorners;
-        ActionButtonBackground = ProfileAccentBrush;
+        SetStatus(status);
+        ApplyBusy(busy: true, indeterminate);
     }
 
     /// <summary>
     /// While busy the settings button is hidden and the action button takes the whole row.
     /// </summary>
-    private void SetBusy(bool indeterminate, Func<string> status)
+    private void ApplyBusy(bool busy, bool indeterminate)
     {
-        SetStatus(status);
-        IsLaunchEnabled = false;
+        IsLaunchEnabled = !busy;
         IsProgressIndeterminate = indeterminate;
-        ProgressOpacity = 1;
-        IsSettingsButtonVisible = false;
-        ActionButtonWidth = ActionButtonAloneWidth;
-        PlayButtonCornerRadius = ActionButtonAloneCorners;
-        ActionButtonBackground = FindResource("Brush.ProfileActionBusy") as IBrush ?? ProfileAccentBrush;
+        ProgressOpacity = busy ? 1 : 0.35;
+        IsSettingsButtonVisible = !busy;
+        ActionButtonWidth = busy ? ActionButtonAloneWidth : ActionButtonBesideSettingsWidth;
+        PlayButtonCornerRadius = busy ? ActionButtonAloneCorners : ActionButtonBesideSettingsCorners;
+        ActionButtonBackground = busy
+            ? FindResource("Brush.ProfileActionBusy") as IBrush ?? ProfileAccentBrush
+            : ProfileAccentBrush;
     }
 
     private void OpenUrl(string url)
