@@ -78,7 +78,9 @@ public class GameManager : IGameManager
         if (IsTrackedGameRunning(id => id == profile.Id))
             return true;
 
-        var processName = Path.GetFileNameWithoutExtension(profile.CurrentInstall.ExecutableName);
+        var executableName = profile.CurrentInstall.ExecutableName;
+        // Linux names a process after the whole file name (7DaysToDie.x86_64); Windows drops .exe.
+        var processName = OperatingSystem.IsLinux() ? Path.GetFileName(executableName) : Path.GetFileNameWithoutExtension(executableName);
         if (string.IsNullOrEmpty(processName))
             return false;
 

@@ -1,3 +1,4 @@
+using System.Diagnostics;
 using LanriNor.Launcher.Interfaces;
 using LanriNor.Launcher.Models;
 using LanriNor.Launcher.Services;
@@ -52,6 +53,24 @@ public class GameLaunchTests
         await Wait.Until(() => harness.Core.CurrentState.Status == LauncherStatus.Ready, "the game to exit");
         Assert.Equal("pelbelix_gg", harness.Core.CurrentState.ProfileId);
         Assert.False(harness.Core.IsGameRunning(profile));
+    }
+
+    [Fact]
+    public async Task A_game_started_outside_the_launcher_refuses_a_launch()
+    {
+        using var harness = new Harness();
+        var profile = TestProfile(i => i.ExecutableName = "Game.x86_64");
+        var folder = MakeGame(harness.Dir, profile, RunsUntilStopped);
+        using var game = Process.Start(new ProcessStartInfo(Path.Combine(folder, "Game.x86_64")) { WorkingDirectory = folder })!;
+        try
+        {
+            Assert.Equal(GameLaunchResult.AlreadyRunning, await harness.Core.LaunchGameAsync(profile, folder));
+        }
+        finally
+        {
+            File.WriteAllText(Path.Combine(folder, "stop"), "");
+            game.WaitForExit();
+        }
     }
 
     [Fact]
