@@ -425,9 +425,10 @@ public class MainWindowViewModel : ViewModelBase
         SetBusy(indeterminate: false, () => _languageManager.GetUpdateProgress(0));
 
         var context = CreateContext(profile, folder);
+        // Reports go at Normal, the priority of this await's continuation, so none posted before the end is overtaken by it.
         var outcome = await Task.Run(() => _updateEngine.UpdateAsync(
             context,
-            progress => Dispatcher.UIThread.Post(() => OnUpdateProgress(progress)),
+            progress => Dispatcher.UIThread.Post(() => OnUpdateProgress(progress), DispatcherPriority.Normal),
             () => !_launcherCore.IsGameRunning(profile)));
         _isUpdating = false;
         _logger.LogInformation("Update of {ProfileId} ended with {Outcome}", profile.Id, outcome);
