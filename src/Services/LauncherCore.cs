@@ -206,8 +206,9 @@ namespace LanriNor.Launcher.Services
             try
             {
                 _logger.LogInformation("Game exited (profile {ProfileId}), launcher is ready", profileId);
-                // This write is unconditional, so an exit event for one profile replaces the state
-                // even when another profile's launch is in progress.
+                // Another profile's launch in progress keeps the state; that launch sets it when it ends.
+                var current = CurrentState;
+                if (current.Status == LauncherStatus.LaunchingGame && current.ProfileId != profileId) return;
                 CurrentState = new LauncherState
                 {
                     Status = LauncherStatus.Ready,

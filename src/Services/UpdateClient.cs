@@ -1063,7 +1063,8 @@ namespace LanriNor.Launcher.Services
                 throw new UpdateClientConnectionException($"Failed to determine file size: {url}", ex);
             }
 
-            throw new UpdateClientConnectionException($"Failed to determine file size: {url}");
+            // Neither answer gave a size: 0 stands for unknown, and the download runs to the end of the stream.
+            return 0;
         }
 
         private static HttpRequestMessage CreateFileRequest(

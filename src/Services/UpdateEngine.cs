@@ -978,11 +978,15 @@ public class UpdateEngine : IUpdateEngine, IDisposable
                     Action<DownloadProgress> modProgress = p =>
                     {
                         // Progress events that arrive after completion are dropped, so they cannot
-                        // re-add a slug that has already moved to installing.
-                        if (Volatile.Read(ref httpDownloadDone[0]))
-                            return;
+                        // re-add a slug that has already moved to installing. The check and the write
+                        // hold the lock that the removal takes, so a removal cannot fall between them.
+                        lock (progressLock)
+                        {
+                            if (Volatile.Read(ref httpDownloadDone[0]))
+                                return;
 
-                        activeDownloadBytes[component.Slug] = p.BytesDownloaded;
+                            activeDownloadBytes[component.Slug] = p.BytesDownloaded;
+                        }
 
                         var completed = Interlocked.Read(ref completedBytes);
                         var installing = Interlocked.Read(ref installingBytes);
@@ -1063,7 +1067,7 @@ public class UpdateEngine : IUpdateEngine, IDisposable
                     else
                     {
                         Volatile.Write(ref httpDownloadDone[0], true);
-                        activeDownloadBytes.TryRemove(component.Slug, out _);
+                        lock (progressLock) { activeDownloadBytes.TryRemove(component.Slug, out _); }
                         if (Volatile.Read(ref bytesMovedToInstalling[0]))
                         {
                             Interlocked.Add(ref installingBytes, -archiveSize);
@@ -1112,7 +1116,7 @@ public class UpdateEngine : IUpdateEngine, IDisposable
                 catch (Exception ex) when (IsFileAccessError(ex))
                 {
                     Volatile.Write(ref httpDownloadDone[0], true);
-                    activeDownloadBytes.TryRemove(component.Slug, out _);
+                    lock (progressLock) { activeDownloadBytes.TryRemove(component.Slug, out _); }
                     if (Volatile.Read(ref bytesMovedToInstalling[0]))
                     {
                         Interlocked.Add(ref installingBytes, -archiveSize);
@@ -1132,7 +1136,7 @@ public class UpdateEngine : IUpdateEngine, IDisposable
                 catch (Exception ex)
                 {
                     Volatile.Write(ref httpDownloadDone[0], true);
-                    activeDownloadBytes.TryRemove(component.Slug, out _);
+                    lock (progressLock) { activeDownloadBytes.TryRemove(component.Slug, out _); }
                     if (Volatile.Read(ref bytesMovedToInstalling[0]))
                     {
                         Interlocked.Add(ref installingBytes, -archiveSize);
@@ -2263,6 +2267,12 @@ public class UpdateEngine : IUpdateEngine, IDisposable
             return;
         }
 
+        // The wrapper is moved aside first, so an entry inside it that has the wrapper's own name
+        // does not land on the wrapper folder itself.
+        var movedAside = Path.Combine(componentPath, $"_flatten_{Guid.NewGuid():N}");
+        Directory.Move(extractedFolder, movedAside);
+        extractedFolder = movedAside;
+
         foreach (var entryPath in Directory.EnumerateFileSystemEntries(extractedFolder).ToList())
         {
             var target = Path.Combine(componentPath, Path.GetFileName(entryPath));
@@ -2270,9 +2280,6 @@ public class UpdateEngine : IUpdateEngine, IDisposable
             {
                 if (Directory.Exists(target))
                 {
-                    // An entry inside the wrapper that has the wrapper's own name would land on
-                    // the wrapper folder itself. Replacing existing targets first lets the move
-                    // proceed.
                     Directory.Delete(target, recursive: true);
                 }
 

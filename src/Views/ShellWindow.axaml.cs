@@ -436,7 +436,7 @@ public partial class ShellWindow : Window
 
     private void MinButton_OnPointerReleased(object? sender, PointerReleasedEventArgs e)
     {
-        if (_minPressed)
+        if (_minPressed && IsReleasedOver(sender, e))
         {
             WindowState = WindowState.Minimized;
         }
@@ -456,7 +456,7 @@ public partial class ShellWindow : Window
 
     private void CloseButton_OnPointerReleased(object? sender, PointerReleasedEventArgs e)
     {
-        if (_closePressed)
+        if (_closePressed && IsReleasedOver(sender, e))
         {
             Close();
         }
@@ -464,6 +464,10 @@ public partial class ShellWindow : Window
         _closePressed = false;
         e.Handled = true;
     }
+
+    // The pressed control captures the pointer, so its release arrives even when it lands elsewhere.
+    private static bool IsReleasedOver(object? sender, PointerReleasedEventArgs e) =>
+        sender is Visual control && new Rect(control.Bounds.Size).Contains(e.GetPosition(control));
 
     private void GameTab_OnPointerPressed(object? sender, PointerPressedEventArgs e)
     {

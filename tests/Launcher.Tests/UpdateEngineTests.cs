@@ -71,6 +71,23 @@ public class UpdateEngineTests
     }
 
     [Fact]
+    public async Task A_managed_archive_wrapped_in_its_folder_is_flattened_also_when_it_holds_a_folder_of_that_name()
+    {
+        var (harness, _, server, context) = await StartAsync(d =>
+        {
+            var maps = d.Add("maps", "Mods/Maps", new() { ["Maps/top.txt"] = "top", ["Maps/Maps/inner.txt"] = "inner" });
+            maps.Files.ForEach(f => f.Path = f.Path["Maps/".Length..]);
+        });
+        using var _h = harness;
+        await using var _s = server;
+
+        Assert.Equal(UpdateOutcome.Success, await harness.Engine.UpdateAsync(context));
+
+        Assert.Equal("top", File.ReadAllText(harness.Dir["game/Mods/Maps/top.txt"]));
+        Assert.Equal("inner", File.ReadAllText(harness.Dir["game/Mods/Maps/Maps/inner.txt"]));
+    }
+
+    [Fact]
     public async Task A_failing_verify_only_component_blocks_the_update_and_changes_nothing()
     {
         var (harness, _, server, context) = await StartAsync(d =>
