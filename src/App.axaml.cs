@@ -31,9 +31,9 @@ public partial class App : Application
             "avares://Pelbelix-Launcher/App.axaml") { RootObject = this };
 
         Resources.MergedDictionaries.Add(Styles_Tokens.Build(provider));
-        Styles.Add(gf.BuildStyles(provider));
-        Styles.Add(gf.BuildVersionStyles(provider));
-        gf.PopulateLinkStyles(provider, Styles);
+        Styles.Add(SharedStyles.BuildButtonStyles(provider));
+        Styles.Add(SharedStyles.BuildVersionStyles(provider));
+        SharedStyles.PopulateLinkStyles(provider, Styles);
         SettingsStyles.PopulateSettings(provider, Styles);
     }
 

@@ -14,14 +14,14 @@ using Avalonia.Styling;
 
 namespace CompiledAvaloniaXaml
 {
-    public partial class gf
+    public partial class SharedStyles
     {
         /// <summary>
-        /// Builds every shared Button style and appends it to obj. The order of obj.Add calls
+        /// Builds every shared Button style and appends it to styles. The order of styles.Add calls
         /// decides precedence: when two classes on one button set the same property, the style
         /// added later wins.
         /// </summary>
-        public static void azq(IServiceProvider isp, Styles obj)
+        public static void PopulateButtonStyles(IServiceProvider serviceProvider, Styles styles)
         {
             void Set(Style style, AvaloniaProperty property, object value) => style.Setters.Add(new Setter(property, value));
 
@@ -136,9 +136,9 @@ namespace CompiledAvaloniaXaml
                 return style;
             }
 
-            obj.Add(FilledButton("GreenFilledButton", "Brush.Green"));
-            obj.Add(FilledButton("RedFilledButton", "Brush.Red"));
-            obj.Add(FilledButton("OrangeFilledButton", "Brush.Orange"));
+            styles.Add(FilledButton("GreenFilledButton", "Brush.Green"));
+            styles.Add(FilledButton("RedFilledButton", "Brush.Red"));
+            styles.Add(FilledButton("OrangeFilledButton", "Brush.Orange"));
 
             // GrayOutlineButton, ActionButton and SettingsIconButton share SetOutlineLook and
             // differ only in font, size, padding and corner radius.
@@ -153,7 +153,7 @@ namespace CompiledAvaloniaXaml
             SetCenteredHand(grayOutline);
             Set(grayOutline, TemplatedControl.PaddingProperty, new Thickness(41.4, 14.4));
             SetOutlineLook(grayOutline);
-            obj.Add(grayOutline);
+            styles.Add(grayOutline);
 
             var action = new Style(x => x.OfType<Button>().Class("ActionButton"));
             Set(action, TemplatedControl.FontFamilyProperty, Resource("Font.Gilroy"));
@@ -166,9 +166,9 @@ namespace CompiledAvaloniaXaml
             SetCenteredHand(action);
             Set(action, TemplatedControl.PaddingProperty, new Thickness(20, 10));
             SetOutlineLook(action);
-            obj.Add(action);
+            styles.Add(action);
 
-            obj.Add(SubtleButton("SaveButton"));
+            styles.Add(SubtleButton("SaveButton"));
 
             var settingsIcon = new Style(x => x.OfType<Button>().Class("SettingsIconButton"));
             Set(settingsIcon, Layoutable.WidthProperty, 40d);
@@ -180,9 +180,9 @@ namespace CompiledAvaloniaXaml
             SetCenteredHand(settingsIcon);
             Set(settingsIcon, TemplatedControl.PaddingProperty, new Thickness(8));
             SetOutlineLook(settingsIcon);
-            obj.Add(settingsIcon);
+            styles.Add(settingsIcon);
 
-            obj.Add(SubtleButton("CancelButton"));
+            styles.Add(SubtleButton("CancelButton"));
 
             var profileChrome = new Style(x => x.OfType<Button>().Class("ProfileChromeButton"));
             Set(profileChrome, TemplatedControl.FontFamilyProperty, Resource("Font.Gilroy"));
@@ -220,7 +220,7 @@ namespace CompiledAvaloniaXaml
             Set(profileDisabled, Visual.OpacityProperty, 0.45);
             profileChrome.Children.Add(profileDisabled);
 
-            obj.Add(profileChrome);
+            styles.Add(profileChrome);
         }
     }
 }

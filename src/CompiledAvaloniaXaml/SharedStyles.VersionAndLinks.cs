@@ -9,13 +9,13 @@ using Avalonia.Styling;
 
 namespace CompiledAvaloniaXaml
 {
-    public partial class gf
+    public partial class SharedStyles
     {
-        public static Styles BuildStyles(IServiceProvider serviceProvider)
+        public static Styles BuildButtonStyles(IServiceProvider serviceProvider)
         {
-            // This builds a new collection on every call and fills it through azq.
+            // This builds a new collection on every call and fills it through PopulateButtonStyles.
             var styles = new Styles();
-            azq(serviceProvider, styles);
+            PopulateButtonStyles(serviceProvider, styles);
             return styles;
         }
 
