@@ -58,7 +58,7 @@ namespace CompiledAvaloniaXaml
             /// <summary>
             /// The Slider template of SettingsSlider.
             /// </summary>
-            public static object Build_1(IServiceProvider provider)
+            public static object SliderTemplate(IServiceProvider provider)
             {
                 var thumb = new Thumb
                 {
@@ -82,7 +82,7 @@ namespace CompiledAvaloniaXaml
             /// <summary>
             /// The CheckBox template of SettingsToggle: the mark stays hidden until :checked shows it.
             /// </summary>
-            public static object Build_3(IServiceProvider provider)
+            public static object ToggleTemplate(IServiceProvider provider)
             {
                 var check = Named(provider, "PART_Check", new Path
                 {

@@ -111,7 +111,7 @@ namespace CompiledAvaloniaXaml
                 Value = new ControlTemplate
                 {
                     TargetType = typeof(Slider),
-                    Content = XamlIlRuntimeHelpers.DeferredTransformationFactoryV2<Control>(TemplateFactories.Build_1, serviceProvider)
+                    Content = XamlIlRuntimeHelpers.DeferredTransformationFactoryV2<Control>(TemplateFactories.SliderTemplate, serviceProvider)
                 }
             });
             styles.Add(settingsSlider);
@@ -143,17 +143,17 @@ namespace CompiledAvaloniaXaml
                 Property = TemplatedControl.TemplateProperty,
                 Value = new ControlTemplate
                 {
-                    Content = XamlIlRuntimeHelpers.DeferredTransformationFactoryV2<Control>(TemplateFactories.Build_3, serviceProvider)
+                    Content = XamlIlRuntimeHelpers.DeferredTransformationFactoryV2<Control>(TemplateFactories.ToggleTemplate, serviceProvider)
                 }
             });
-            // This rule only takes effect if the Build_3 template has a Path named PART_Check. If
+            // This rule only takes effect if ToggleTemplate builds a Path named PART_Check. If
             // that part is renamed or becomes another type, checking the box no longer changes its
             // look.
             var checkedMark = new Style { Selector = Selectors.Name(Selectors.OfType(Selectors.Template(Selectors.Class(Selectors.Nesting(default(Selector)), ":checked")), typeof(Path)), "PART_Check") };
             checkedMark.Add(new Setter { Property = Visual.OpacityProperty, Value = 1d });
             settingsToggle.Add(checkedMark);
             // Like the rule above, this one reaches into the template by part name and type, so it
-            // needs a Border named PART_Root from the Build_3 template.
+            // needs a Border named PART_Root from ToggleTemplate.
             var checkedRoot = new Style { Selector = Selectors.Name(Selectors.OfType(Selectors.Template(Selectors.Class(Selectors.Nesting(default(Selector)), ":checked")), typeof(Border)), "PART_Root") };
             checkedRoot.Add(new Setter { Property = Border.BackgroundProperty, Value = new ImmutableSolidColorBrush(4279900698u) });
             settingsToggle.Add(checkedRoot);
