@@ -68,12 +68,12 @@ public class ConfigManager : IConfigManager
                 return await ResetToDefaultsAsync();
             }
 
-            // Any FormatVersion other than 1 discards the file and regenerates defaults, without
-            // migrating it.
-            if (config == null || config.FormatVersion != 1)
+            // Any FormatVersion other than CurrentFormatVersion discards the file and regenerates
+            // defaults, without migrating it.
+            if (config == null || config.FormatVersion != LauncherConfig.CurrentFormatVersion)
             {
                 _logger.LogWarning("Configuration format mismatch (got {Got}, expected {Expected}), regenerating defaults",
-                    config?.FormatVersion, 1);
+                    config?.FormatVersion, LauncherConfig.CurrentFormatVersion);
                 return await ResetToDefaultsAsync();
             }
 
@@ -198,7 +198,7 @@ public class ConfigManager : IConfigManager
     {
         return new LauncherConfig
         {
-            FormatVersion = 1,
+            FormatVersion = LauncherConfig.CurrentFormatVersion,
             UpdateSettings = new UpdateSettings(),
             WindowSettings = new WindowSettings(),
             LoggingSettings = new LoggingSettings(),

@@ -896,8 +896,7 @@ public class UpdateEngine : IUpdateEngine, IDisposable
             SweepStaleExtractDirs(gameDirectory);
             RecoverPendingSwaps(gameDirectory);
 
-            const int maxParallelDownloads = 3;
-            using var semaphore = new SemaphoreSlim(maxParallelDownloads);
+            using var semaphore = new SemaphoreSlim(MaxParallelModDownloads);
             var activeDownloadBytes = new ConcurrentDictionary<string, long>();
             var progressLock = new object();
 

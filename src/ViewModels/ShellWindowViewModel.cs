@@ -343,8 +343,7 @@ public string Version => string.Format(_languageManager.VersionFormat, System.Re
         try
         {
             using var stream = AssetLoader.Open(new Uri(avaresUri));
-            var bmp = new Bitmap(stream);
-            return bmp;
+            return new Bitmap(stream);
         }
         catch
         {
